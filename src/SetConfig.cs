@@ -48,6 +48,8 @@ namespace VCtoPMCplugin
             int uOriginRot;
             int maxMover;
             int flwCount;
+            List<int> xbottype, flws_x, flws_y;
+            List<double> xbotx, xboty;
 
             try
             {
@@ -57,6 +59,13 @@ namespace VCtoPMCplugin
                 uOriginRot = Convert.ToInt32(sys.Element("uOrigin").Element("rotation").Value);
                 maxMover = Convert.ToInt32(mm.Element("max_mover").Value);
                 flwCount = Convert.ToInt32(flw.Element("layout").Element("flwCount").Value);
+
+                //save values parsed in list
+                xbottype = mm.Descendants("value").Where(element => element.Parent.Name.LocalName == "mover_type").Select(element => Convert.ToInt32(element.Value)).ToList();
+                xbotx = mm.Descendants("value").Where(element => element.Parent.Name.LocalName == "x").Select(element => Convert.ToDouble(element.Value)).ToList();
+                xboty = mm.Descendants("value").Where(element => element.Parent.Name.LocalName == "y").Select(element => Convert.ToDouble(element.Value)).ToList();
+                flws_x = flw.Descendants("value").Where(element => element.Parent.Name.LocalName == "col").Select(element => Convert.ToInt32(element.Value)).ToList();
+                flws_y = flw.Descendants("value").Where(element => element.Parent.Name.LocalName == "row").Select(element => Convert.ToInt32(element.Value)).ToList();
             }
             catch
             {
@@ -64,15 +73,9 @@ namespace VCtoPMCplugin
                 return;
             }
 
-            //save values parsed in list
-            List<int> xbottype = mm.Descendants("value").Where(element => element.Parent.Name.LocalName == "mover_type").Select(element => Convert.ToInt32(element.Value)).ToList();
-            List<double> xbotx = mm.Descendants("value").Where(element => element.Parent.Name.LocalName == "x").Select(element => Convert.ToDouble(element.Value)).ToList();
-            List<double> xboty = mm.Descendants("value").Where(element => element.Parent.Name.LocalName == "y").Select(element => Convert.ToDouble(element.Value)).ToList();
-            List<int> flws_x = flw.Descendants("value").Where(element => element.Parent.Name.LocalName == "col").Select(element => Convert.ToInt32(element.Value)).ToList();
-            List<int> flws_y = flw.Descendants("value").Where(element => element.Parent.Name.LocalName == "row").Select(element => Convert.ToInt32(element.Value)).ToList();
-
             //check count and ranges
-            if (maxMover == 0 || xbottype.Count != maxMover || xbottype.Count != xbotx.Count || xbottype.Count != xboty.Count ||
+            // Mover types index the 23 mover files, and tile types the 3 tile files, below.
+            if (maxMover == 0 || xbottype.Count != maxMover || xbottype.Count != xbotx.Count || xbottype.Count != xboty.Count || xbottype.Any(t => t < 0 || t > 22) ||
                 flwCount == 0 || flws_x.Count != flwCount || flws_x.Count != flws_y.Count)
             {
                 messageService.AppendMessage("Unable to parse values from file. Please make sure the configuration is valid.", MessageLevel.Warning);
@@ -114,8 +117,16 @@ namespace VCtoPMCplugin
             List<int> flwtype = new List<int>(new int[flwCount]);
             if (flw.Element("layout").Element("flwType") != null)
             {
-                flwtype = flw.Descendants("value").Where(element => element.Parent.Name.LocalName == "flwType").Select(element => Convert.ToInt32(element.Value)).ToList();
-                if (flwtype.Count != flwCount)
+                try
+                {
+                    flwtype = flw.Descendants("value").Where(element => element.Parent.Name.LocalName == "flwType").Select(element => Convert.ToInt32(element.Value)).ToList();
+                }
+                catch
+                {
+                    messageService.AppendMessage("Unable to parse values from file. Please make sure the configuration is valid.", MessageLevel.Warning);
+                    return;
+                }
+                if (flwtype.Count != flwCount || flwtype.Any(t => t < 0 || t > 2))
                 {
                     messageService.AppendMessage("Unable to parse values from file. Please make sure the configuration is valid.", MessageLevel.Warning);
                     return;
@@ -130,8 +141,16 @@ namespace VCtoPMCplugin
                 GcFGflag = true;
                 // Each gap element is read by position: its first child is x and the next node is
                 // y, both in metres. Whitespace or comment nodes between them would break this.
-                xGap = flw.Descendants("gap").Select(element => Convert.ToDouble((element.FirstNode as XElement).Value)).ToList();
-                yGap = flw.Descendants("gap").Select(element => Convert.ToDouble((element.FirstNode.NextNode as XElement).Value)).ToList();
+                try
+                {
+                    xGap = flw.Descendants("gap").Select(element => Convert.ToDouble((element.FirstNode as XElement).Value)).ToList();
+                    yGap = flw.Descendants("gap").Select(element => Convert.ToDouble((element.FirstNode.NextNode as XElement).Value)).ToList();
+                }
+                catch
+                {
+                    messageService.AppendMessage("Unable to parse values from file. Please make sure the configuration is valid.", MessageLevel.Warning);
+                    return;
+                }
                 if (xGap.Count != yGap.Count || xGap.Count != flwCount)
                 {
                     messageService.AppendMessage("Unable to parse values from file. Please make sure the configuration is valid.", MessageLevel.Warning);
@@ -242,8 +261,7 @@ namespace VCtoPMCplugin
             if (series == 4) //S4
             {
                 xbot_defaultname = @"M4-09 XBOT.vcmx";
-                // The array is indexed by the mover type from the file, so a type of 23 or more is
-                // out of range.
+                // The array is indexed by the mover type from the file, checked above to be 0 to 22.
                 xbot_files = new string[] { @"M4-09 XBOT.vcmx", xbot_defaultname, @"M4-11 XBOT.vcmx", @"M4-11 XBOT.vcmx", @"M4-12 XBOT.vcmx",
                     @"M4-12 XBOT.vcmx", @"M4-13 XBOT.vcmx", xbot_defaultname, xbot_defaultname, xbot_defaultname, xbot_defaultname, xbot_defaultname, @"M4-16 XBOT.vcmx",
                     xbot_defaultname, @"M4-18 XBOT.vcmx", xbot_defaultname, xbot_defaultname, xbot_defaultname, xbot_defaultname, xbot_defaultname, xbot_defaultname,

@@ -48,6 +48,13 @@ namespace Tests
                 s.Configure(3, new[] { 0 }, new[] { 0 }, "<gcfg/>");
                 Assert.True(s.Said("Unable to parse values from file. Please make sure the configuration is valid."));
                 Assert.Single(s.Host.App.World.Components);
+
+                // A tile or mover type with no model file is refused before the loaded layout is cleared.
+                s.Configure(3, new[] { 0 }, new[] { 0 });
+                s.Configure(3, new[] { 3 }, new[] { 0 });
+                s.Configure(3, new[] { 0 }, new[] { 23 });
+                Assert.Equal(new[] { "PMC", "S3-AS", "M3-06" }, s.Host.App.World.Components.Select(c => c.Name));
+                Assert.Equal("Unable to parse values from file. Please make sure the configuration is valid.", s.Host.Messages.Lines.Last());
             }
         }
 
