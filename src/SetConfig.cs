@@ -74,7 +74,7 @@ namespace VCtoPMCplugin
             }
 
             //check count and ranges
-            // Mover types index the 23 mover files, and tile types the 3 tile files, below.
+            // Mover types index the 23 mover files below.
             if (maxMover == 0 || xbottype.Count != maxMover || xbottype.Count != xbotx.Count || xbottype.Count != xboty.Count || xbottype.Any(t => t < 0 || t > 22) ||
                 flwCount == 0 || flws_x.Count != flwCount || flws_x.Count != flws_y.Count)
             {
