@@ -44,7 +44,7 @@ namespace VCtoPMCplugin
                 // Saving stops the connection so that the saved button name and the plugin state
                 // both end up as "Connect".
                 TerminateConnectionToPMC();
-                ((INamed)((IPropertyContainer)PMC).GetProperty("Disconnect from PMC")).Name = "Connect to PMC";
+                PMC.GetProperty("Disconnect from PMC").Name = "Connect to PMC";
             }
         }
 
@@ -55,10 +55,10 @@ namespace VCtoPMCplugin
             ISimComponent PMC = app.World.FindComponent(currentPMC);
             // Removing any mover or the controller component ends the link, because the mover list
             // read by the thread would otherwise hold a deleted component.
-            if (PMC != null && (((IPropertyContainer)e.Component).GetProperty("XBotID") != null || e.Component == PMC))
+            if (PMC != null && (e.Component.GetProperty("XBotID") != null || e.Component == PMC))
             {
                 TerminateConnectionToPMC();
-                ((INamed)((IPropertyContainer)PMC).GetProperty("Disconnect from PMC")).Name = "Connect to PMC";
+                PMC.GetProperty("Disconnect from PMC").Name = "Connect to PMC";
             }
 
         }
@@ -77,7 +77,7 @@ namespace VCtoPMCplugin
             if (ipaddr == "Disconnect")
             {
                 TerminateConnectionToPMC();
-                ((INamed)((IPropertyContainer)PMC).GetProperty("Disconnect from PMC")).Name = "Connect to PMC";
+                PMC.GetProperty("Disconnect from PMC").Name = "Connect to PMC";
             }
             else if (sys.CheckTCPConnection() == TriState.True)
             {
@@ -90,7 +90,7 @@ namespace VCtoPMCplugin
                 if (success)
                 {
                     ms.AppendMessage("Connected to PMC at " + ipaddr + " through component: " + PMCName, MessageLevel.Warning);
-                    ((INamed)((IPropertyContainer)PMC).GetProperty("Connect to PMC")).Name = "Disconnect from PMC";
+                    PMC.GetProperty("Connect to PMC").Name = "Disconnect from PMC";
                     currentIP = ipaddr;
                     currentPMC = PMCName;
                     // The address and component are recorded before the thread starts, because the
@@ -111,7 +111,7 @@ namespace VCtoPMCplugin
         {
             // The two properties arrive in order: the address or "Disconnect" first, then the
             // controller component name.
-            this.Execute((string)(object)((System.Collections.ObjectModel.Collection<IProperty>)args)[0].Value, (string)(object)((System.Collections.ObjectModel.Collection<IProperty>)args)[1].Value);
+            this.Execute((string)args[0].Value, (string)args[1].Value);
         }
 
         //the Method that communicates with the PMC.
@@ -126,7 +126,7 @@ namespace VCtoPMCplugin
             List<ISimComponent> movers = new List<ISimComponent>();
             // The mover list is built once when the thread starts. Movers added to the scene after
             // connecting are not updated until the next connection.
-            movers.AddRange(app.World.Components.Where(c => ((IPropertyContainer)c).GetProperty("XBotID") != null));
+            movers.AddRange(app.World.Components.Where(c => c.GetProperty("XBotID") != null));
 
             while (true)
             {
@@ -163,7 +163,7 @@ namespace VCtoPMCplugin
                             {
                                 // The XBotID property is 1-based like the controller IDs, so
                                 // subtracting one gives the same slot that the read loop filled.
-                                int moverid = (int)((IPropertyContainer)mover).GetProperty("XBotID").Value - 1;
+                                int moverid = (int)mover.GetProperty("XBotID").Value - 1;
                                 if (MoverInfoInMoverIdOrder[moverid].XbotID == 0)
                                 {
                                     mover.IsVisible = false;
@@ -173,17 +173,17 @@ namespace VCtoPMCplugin
                                     mover.IsVisible = true;
                                 }
                                 //converting to mm
-                                ((IPropertyContainer)mover).GetProperty("X").Value = MoverInfoInMoverIdOrder[moverid].XPos * 1000;
-                                ((IPropertyContainer)mover).GetProperty("Y").Value = MoverInfoInMoverIdOrder[moverid].YPos * 1000;
-                                ((IPropertyContainer)mover).GetProperty("Z").Value = MoverInfoInMoverIdOrder[moverid].ZPos * 1000;
+                                mover.GetProperty("X").Value = MoverInfoInMoverIdOrder[moverid].XPos * 1000;
+                                mover.GetProperty("Y").Value = MoverInfoInMoverIdOrder[moverid].YPos * 1000;
+                                mover.GetProperty("Z").Value = MoverInfoInMoverIdOrder[moverid].ZPos * 1000;
                                 //converting to degrees
-                                ((IPropertyContainer)mover).GetProperty("RX").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[moverid].RxPos);
-                                ((IPropertyContainer)mover).GetProperty("RY").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[moverid].RyPos);
-                                ((IPropertyContainer)mover).GetProperty("RZ").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[moverid].RzPos);
-                                if (((IPropertyContainer)mover).GetProperty("PartType") != null)
+                                mover.GetProperty("RX").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[moverid].RxPos);
+                                mover.GetProperty("RY").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[moverid].RyPos);
+                                mover.GetProperty("RZ").Value = MathHelper.ToDegrees(MoverInfoInMoverIdOrder[moverid].RzPos);
+                                if (mover.GetProperty("PartType") != null)
                                 {
                                     //converting part type using VC direct valuing 
-                                    ((IPropertyContainer)mover).GetProperty("PartType").Value = (Int32)MoverInfoInMoverIdOrder[moverid].partType;
+                                    mover.GetProperty("PartType").Value = (Int32)MoverInfoInMoverIdOrder[moverid].partType;
                                 }
                             }
                             catch (InvalidWrapperException)
@@ -206,7 +206,7 @@ namespace VCtoPMCplugin
                     ISimComponent pmc = app.World.FindComponent(currentPMC);
                     Caliburn.Micro.Execute.OnUIThread(() =>
                     {
-                        ((INamed)((IPropertyContainer)pmc).GetProperty("Disconnect from PMC")).Name = "Connect to PMC";
+                        pmc.GetProperty("Disconnect from PMC").Name = "Connect to PMC";
                     });
                     this.currentIP = null;
                     this.currentPMC = null;

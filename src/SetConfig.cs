@@ -17,7 +17,7 @@ namespace VCtoPMCplugin
 
         public override void Execute(PropertyCollection args)
         {
-            this.Execute((string)(object)((System.Collections.ObjectModel.Collection<IProperty>)args)[0].Value, (string)(object)((System.Collections.ObjectModel.Collection<IProperty>)args)[1].Value);
+            this.Execute((string)args[0].Value, (string)args[1].Value);
         }
 
         public override void Execute(string xmlpath, string componentpath)
@@ -161,8 +161,8 @@ namespace VCtoPMCplugin
             //load the layouts
             IApplication app = IoC.Get<IApplication>();
             List<ISimComponent> toclear = new List<ISimComponent>();
-            toclear.AddRange(app.World.Components.Where(c => ((IPropertyContainer)c).GetProperty("XBotID") != null));
-            toclear.AddRange(app.World.Components.Where(c => ((IPropertyContainer)c).GetProperty("FlywayID") != null));
+            toclear.AddRange(app.World.Components.Where(c => c.GetProperty("XBotID") != null));
+            toclear.AddRange(app.World.Components.Where(c => c.GetProperty("FlywayID") != null));
             foreach (ISimComponent item in toclear) //clear existing bots and flyways
             {
                 app.World.DeleteComponent(item);
@@ -200,7 +200,7 @@ namespace VCtoPMCplugin
                 // tile of that type still clones correctly.
                 if (flwtype[i] == previous_type)//clone previous one
                 {
-                    ISimComponent flwClone = (ISimComponent)((ISharedCloneable)toClone).Clone(CloningMode.VisualOnly);
+                    ISimComponent flwClone = (ISimComponent)toClone.Clone(CloningMode.VisualOnly);
                     toClone = flwClone;
                 }//clone previous one
                 else
@@ -286,7 +286,7 @@ namespace VCtoPMCplugin
                 {
                     // Movers clone with instanced data, unlike tiles, which clone visual data
                     // only.
-                    ISimComponent xbotClone = (ISimComponent)((ISharedCloneable)toClone).Clone(CloningMode.InstancedData);
+                    ISimComponent xbotClone = (ISimComponent)toClone.Clone(CloningMode.InstancedData);
                     toClone = xbotClone;
                 }//clone previous one
                 else
@@ -327,12 +327,12 @@ namespace VCtoPMCplugin
                     // The rotation is stored in quarter turns, so a value of 1 gives 90 degrees.
                     cloneTransformation.RotateAroundZ(uOriginRot * 90); //z-axis rotation
                     toClone.TransformationInWorld = cloneTransformation;
-                    ((IPropertyContainer)toClone).GetProperty("X").Value = xbotx[i] * 1000; //convert to mm
-                    ((IPropertyContainer)toClone).GetProperty("Y").Value = xboty[i] * 1000; //convert to mm
+                    toClone.GetProperty("X").Value = xbotx[i] * 1000; //convert to mm
+                    toClone.GetProperty("Y").Value = xboty[i] * 1000; //convert to mm
                     // Odd mover types start turned 90 degrees about Z.
                     if (xbottype[i] % 2 == 1)
                     {
-                        ((IPropertyContainer)toClone).GetProperty("RZ").Value = 90.0; //sets default XBot rotation to 90 degrees for odd XBot types
+                        toClone.GetProperty("RZ").Value = 90.0; //sets default XBot rotation to 90 degrees for odd XBot types
                     }
             }
 

@@ -42,9 +42,9 @@ namespace Tests
             Do("run SetConfig_command " + Path.Combine(Folder, "config.xml") + " " + Folder + "\\PMC.vcmx");
         }
 
-        public ISimComponent[] With(string property) => Host.App.World.Components.Where(c => ((IPropertyContainer)c).GetProperty(property) != null).ToArray();
+        public ISimComponent[] With(string property) => Host.App.World.Components.Where(c => c.GetProperty(property) != null).ToArray();
 
-        public object Value(string component, string property) => ((IPropertyContainer)Host.App.World.FindComponent(component)).GetProperty(property)?.Value;
+        public object Value(string component, string property) => Host.App.World.FindComponent(component).GetProperty(property)?.Value;
 
         public bool Said(string message) { lock (Host.Messages.Lines) return Host.Messages.Lines.Contains(message); }
 

@@ -40,25 +40,25 @@ namespace VisualComponents.Create3D
     public class InvalidWrapperException : Exception { }
 
     public interface INamed { string Name { get; set; } }
-    public interface IProperty { object Value { get; set; } }
+    public interface IProperty : INamed { object Value { get; set; } }
     public interface IPropertyContainer { IProperty GetProperty(string name); }
     public enum CloningMode { VisualOnly, InstancedData }
     public interface ISharedCloneable { object Clone(CloningMode mode); }
 
-    public interface ISimComponent
+    public interface ISimComponent : IPropertyContainer, ISharedCloneable
     {
         string Name { get; }
         bool IsVisible { get; set; }
         Matrix TransformationInWorld { get; set; }
     }
 
-    public class Property : IProperty, INamed
+    public class Property : IProperty
     {
         public string Name { get; set; }
         public object Value { get; set; }
     }
 
-    public class SimComponent : ISimComponent, IPropertyContainer, ISharedCloneable
+    public class SimComponent : ISimComponent
     {
         private readonly World world;
         private bool visible = true;
