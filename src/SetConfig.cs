@@ -200,8 +200,7 @@ namespace VCtoPMCplugin
                 // tile of that type still clones correctly.
                 if (flwtype[i] == previous_type)//clone previous one
                 {
-                    ISimComponent flwClone = (ISimComponent)toClone.Clone(CloningMode.VisualOnly);
-                    toClone = flwClone;
+                    toClone = (ISimComponent)toClone.Clone(CloningMode.VisualOnly);
                 }//clone previous one
                 else
                 {
@@ -286,8 +285,7 @@ namespace VCtoPMCplugin
                 {
                     // Movers clone with instanced data, unlike tiles, which clone visual data
                     // only.
-                    ISimComponent xbotClone = (ISimComponent)toClone.Clone(CloningMode.InstancedData);
-                    toClone = xbotClone;
+                    toClone = (ISimComponent)toClone.Clone(CloningMode.InstancedData);
                 }//clone previous one
                 else
                 {
