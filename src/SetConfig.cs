@@ -133,12 +133,12 @@ namespace VCtoPMCplugin
                 }
             }
 
-            bool GcFGflag = false;
+            bool gapConfigActive = false;
             List<double> xGap = new List<double>(new double[flwCount]);
             List<double> yGap = new List<double>(new double[flwCount]);
             if (flw.Element("gcfg") != null) //gap flyway configuration is active
             {
-                GcFGflag = true;
+                gapConfigActive = true;
                 // Each gap element is read by position: its first child is x and the next node is
                 // y, both in metres. Whitespace or comment nodes between them would break this.
                 try
@@ -190,7 +190,7 @@ namespace VCtoPMCplugin
 
             // This counts skipped tiles only for the summary message. The index i is never
             // shifted, so positions still use the file's tile numbering.
-            int reduce_index = 0; //so we only reduce the index once per failed Flyway
+            int skipped_flyways = 0;
             int previous_type = -1; //by setting initial value to -1, first flyway will definitely load
             ISimComponent toClone = null;
             for (int i = 0; i < flwCount; i++) //iterate Flyway Count
@@ -227,7 +227,7 @@ namespace VCtoPMCplugin
                         else //skip over this flyway
                         {
                             messageService.AppendMessage("Flyway type for FlywayID " + (i + 1) + " not available. Flyway skipped.", MessageLevel.Warning);
-                            reduce_index++;
+                            skipped_flyways++;
                             continue;
                         }                        
                     }
@@ -240,7 +240,7 @@ namespace VCtoPMCplugin
                 // The tile's existing rotation and scale are kept; only the translation is
                 // replaced.
                 Matrix cloneTransformation = toClone.TransformationInWorld;
-                if (GcFGflag)
+                if (gapConfigActive)
                 {
                     cloneTransformation.SetP(new Vector3(xGap[i] * 1000, yGap[i] * 1000, 0)); //convert to mm
                 }
@@ -277,7 +277,7 @@ namespace VCtoPMCplugin
                 xbot_z = 66.69;
             }
             
-            int xbot_reduce_index = 0;
+            int skipped_xbots = 0;
             previous_type = -1;
             for (int i = 0; i < maxMover; i++)
             {
@@ -302,7 +302,7 @@ namespace VCtoPMCplugin
                         else //skip over this xbot
                         {
                             messageService.AppendMessage("XBot type for XBotID " + (i + 1) + " not available. XBot skipped.", MessageLevel.Warning);
-                            xbot_reduce_index++;
+                            skipped_xbots++;
                             continue;
                         }
                     }//if xbot not found
@@ -336,7 +336,7 @@ namespace VCtoPMCplugin
 
             // Saving the state makes the freshly built layout the one the simulation resets to.
             app.Simulation.SaveState();
-            messageService.AppendMessage("Loaded " + (flwCount - reduce_index) + " Flyways and " + (maxMover - xbot_reduce_index) + " XBots.", MessageLevel.Warning);
+            messageService.AppendMessage("Loaded " + (flwCount - skipped_flyways) + " Flyways and " + (maxMover - skipped_xbots) + " XBots.", MessageLevel.Warning);
         }
     }
 }
